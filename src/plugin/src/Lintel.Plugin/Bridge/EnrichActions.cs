@@ -51,7 +51,6 @@ namespace Lintel.Plugin.Bridge {
                     .ConfigureAwait(false);
                 total = list?.Items?.Count ?? 0;
                 if (total == 0) {
-                    handler.EmitEvent("enrichDone", new { updated, failed, total });
                     return;
                 }
                 int index = 0;
