@@ -53,13 +53,16 @@ namespace Autodesk.Revit.DB
                     {
                         BoundingBoxXYZ b = e.get_BoundingBox(view);
                         if (b == null) continue;
-                        g.DrawRectangle(pen, (float)((b.Min.X - ext[0]) * k), (float)((ext[3] - b.Max.Y) * k),
-                            (float)((b.Max.X - b.Min.X) * k), (float)((b.Max.Y - b.Min.Y) * k));
+                        float x0 = (float)((b.Min.X - ext[0]) * k), y0 = (float)((ext[3] - b.Max.Y) * k);
+                        g.DrawRectangle(pen, x0, y0, Inside((b.Max.X - ext[0]) * k, bmp.Width) - x0, Inside((ext[3] - b.Min.Y) * k, bmp.Height) - y0);
                     }
                     bmp.Save(options.FilePath + " - " + view.ViewType + " - " + view.Name + ".png", Drawing.Imaging.ImageFormat.Png);
                 }
             }
         }
+
+        // An edge on the image's far border is drawn just inside it: the view's extent stays in the image.
+        private static float Inside(double v, int size) => (float)(Math.Abs(v - size) < 1 ? size - 1 : v);
 
         private static int Pixels(double v) => Math.Max(1, Math.Min(10000, (int)Math.Round(v)));
 
