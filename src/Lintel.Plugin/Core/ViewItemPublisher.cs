@@ -149,9 +149,10 @@ namespace Lintel.Plugin.Core
                 if (container != null && container.IsValidObject) container.Close(false);
             }
 
-            // A view template draws nothing of its own, so it has no thumbnail.
+            // A view template draws nothing of its own, so it has no thumbnail. The legend is the
+            // user's own view: not squared, as squaring would leave a crop on it (as for details).
             if (result.Kind == "legend")
-                result.ThumbPath = ThumbnailExporter.ExportViewPng(doc, view, DetailPublisher.StagingDir, stem, true);
+                result.ThumbPath = ThumbnailExporter.ExportViewPng(doc, view, DetailPublisher.StagingDir, stem, false);
             else if (view is ViewSchedule table)
                 result.ThumbPath = ThumbnailExporter.RenderScheduleTablePng(table, DetailPublisher.StagingDir, stem);
             result.ExtractedText = text.ToString();
