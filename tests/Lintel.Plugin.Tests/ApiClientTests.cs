@@ -4,8 +4,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Lintel.LibraryServer;
 using Lintel.Plugin.Api;
+using Lintel.Plugin.Core;
 using Xunit;
 
 namespace Lintel.Plugin.Tests
@@ -48,6 +51,11 @@ namespace Lintel.Plugin.Tests
             Assert.True(second.ExistingItem);
             Assert.True(second.StatusReset);
             Assert.Equal(first.ItemId, second.ItemId);
+
+            PublishIntentResult copy = await _client.PublishIntentAsync(Intent("Door Copy", Stage("v1 bytes"), "fp3"));
+            Assert.True(copy.Duplicate);
+            Assert.False(copy.NoChanges);
+            Assert.Equal("Door", copy.ExistingName);
         }
 
         [Fact]
@@ -64,10 +72,18 @@ namespace Lintel.Plugin.Tests
             Assert.Contains("token", refused.Message);
         }
 
+        // A family file of the Revit stand-in: one type, a 3D view and a body to draw.
+        private const string ChairRfa = """
+            { "isFamily": true, "types": [ { "name": "Chair" } ], "elements": [
+              { "class": "Family", "id": 1, "category": "OST_GenericModel" },
+              { "class": "View3D", "id": 2, "name": "View 1" },
+              { "class": "Element", "id": 3, "category": "OST_GenericModel", "box": [0, 0, 0, 2, 1, 3] } ] }
+            """;
+
         [Fact]
-        public async Task Family_without_thumbnail_is_enriched_once()
+        public async Task Family_without_thumbnail_is_rendered_and_enriched_once()
         {
-            PublishIntentResult published = await PublishAsync("Chair", "chair bytes", "fpc", thumb: false);
+            PublishIntentResult published = await PublishAsync("Chair", ChairRfa, "fpc", thumb: false);
 
             EnrichmentCandidate candidate = Assert.Single((await _client.GetEnrichmentCandidatesAsync(50)).Items);
             Assert.Equal(published.ItemId, candidate.ItemId);
@@ -77,9 +93,15 @@ namespace Lintel.Plugin.Tests
             Assert.Equal("family", download.Kind);
             string downloaded = Path.Combine(_dir, "downloaded.rfa");
             await ApiClient.DownloadFileAsync(download.Url, downloaded);
-            Assert.Equal("chair bytes", File.ReadAllText(downloaded));
+            Assert.Equal(ChairRfa, File.ReadAllText(downloaded));
 
-            await _client.UploadThumbnailAsync(candidate.ItemId, Stage("png", ".png"));
+            // As the enrich loop does: open the download, render it, upload the picture.
+            _ = Models.Home; // the render stages under the tests' temporary home
+            Document famDoc = new Application().OpenDocumentFile(downloaded);
+            string thumb = FamilyPublisher.RenderThumbnailForDocument(famDoc, "lt-enrich-test");
+            famDoc.Close(false);
+            Assert.NotNull(thumb);
+            await _client.UploadThumbnailAsync(candidate.ItemId, thumb);
             Assert.Empty((await _client.GetEnrichmentCandidatesAsync(50)).Items);
         }
 
