@@ -6,6 +6,9 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI;
 using Lintel.Plugin.Bridge;
 
+// Revit's API runs on one thread, and Mono's WinForms and GDI+ crash under concurrent use: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lintel.Plugin.Tests
 {
     /// <summary>
