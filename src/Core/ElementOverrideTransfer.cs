@@ -60,6 +60,10 @@ namespace Lintel.Plugin.Core
                         var settings = new OverrideGraphicSettings(kv.Value);
                         settings.SetProjectionLinePatternId(CarryPattern(kv.Value.ProjectionLinePatternId, sourceDoc, targetDoc));
                         settings.SetSurfaceForegroundPatternId(CarryPattern(kv.Value.SurfaceForegroundPatternId, sourceDoc, targetDoc));
+                        settings.SetSurfaceBackgroundPatternId(CarryPattern(kv.Value.SurfaceBackgroundPatternId, sourceDoc, targetDoc));
+                        settings.SetCutLinePatternId(CarryPattern(kv.Value.CutLinePatternId, sourceDoc, targetDoc));
+                        settings.SetCutForegroundPatternId(CarryPattern(kv.Value.CutForegroundPatternId, sourceDoc, targetDoc));
+                        settings.SetCutBackgroundPatternId(CarryPattern(kv.Value.CutBackgroundPatternId, sourceDoc, targetDoc));
                         targetView.SetElementOverrides(copy.Id, settings);
                         written++;
                     }
@@ -85,6 +89,21 @@ namespace Lintel.Plugin.Core
             if (settings.SurfaceForegroundPatternId != ElementId.InvalidElementId)
                 parts.Add("fill:" + doc.GetElement(settings.SurfaceForegroundPatternId)?.Name);
             if (settings.SurfaceForegroundPatternColor.IsValid) parts.Add("fillcolor:" + Rgb(settings.SurfaceForegroundPatternColor));
+            if (settings.CutLineColor.IsValid) parts.Add("cutline:" + Rgb(settings.CutLineColor));
+            if (settings.CutLineWeight > 0) parts.Add("cutweight:" + settings.CutLineWeight);
+            if (settings.CutLinePatternId != ElementId.InvalidElementId)
+                parts.Add("cutlinepattern:" + doc.GetElement(settings.CutLinePatternId)?.Name);
+            if (settings.CutForegroundPatternId != ElementId.InvalidElementId)
+                parts.Add("cutfill:" + doc.GetElement(settings.CutForegroundPatternId)?.Name);
+            if (settings.CutForegroundPatternColor.IsValid) parts.Add("cutfillcolor:" + Rgb(settings.CutForegroundPatternColor));
+            if (settings.CutBackgroundPatternId != ElementId.InvalidElementId)
+                parts.Add("cutbackfill:" + doc.GetElement(settings.CutBackgroundPatternId)?.Name);
+            if (settings.CutBackgroundPatternColor.IsValid) parts.Add("cutbackfillcolor:" + Rgb(settings.CutBackgroundPatternColor));
+            if (settings.SurfaceBackgroundPatternId != ElementId.InvalidElementId)
+                parts.Add("backfill:" + doc.GetElement(settings.SurfaceBackgroundPatternId)?.Name);
+            if (settings.SurfaceBackgroundPatternColor.IsValid) parts.Add("backfillcolor:" + Rgb(settings.SurfaceBackgroundPatternColor));
+            if (settings.Transparency > 0) parts.Add("transparency:" + settings.Transparency);
+            if (settings.DetailLevel != ViewDetailLevel.Undefined) parts.Add("detail:" + settings.DetailLevel);
             return string.Join(";", parts);
         }
 

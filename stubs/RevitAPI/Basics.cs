@@ -125,6 +125,7 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
+        public Transform Transform { get; set; } = Transform.Identity;
     }
 
     public class BoundingBoxUV
@@ -223,16 +224,15 @@ namespace Autodesk.Revit.DB
     public class OverrideGraphicSettings
     {
         internal bool halftone;
-        internal Color lineColor, fillColor;
-        internal int lineWeight = -1;
-        internal ElementId linePattern = ElementId.InvalidElementId, fillPattern = ElementId.InvalidElementId;
+        internal Color lineColor, fillColor, cutLineColor, cutFillColor, cutBackColor, backColor;
+        internal int lineWeight = -1, cutLineWeight = -1, transparency;
+        internal ElementId linePattern = ElementId.InvalidElementId, fillPattern = ElementId.InvalidElementId,
+            cutLinePattern = ElementId.InvalidElementId, cutFillPattern = ElementId.InvalidElementId,
+            cutBackPattern = ElementId.InvalidElementId, backPattern = ElementId.InvalidElementId;
+        internal ViewDetailLevel detailLevel;
 
         public OverrideGraphicSettings() { }
-        public OverrideGraphicSettings(OverrideGraphicSettings other)
-        {
-            halftone = other.halftone; lineColor = other.lineColor; fillColor = other.fillColor;
-            lineWeight = other.lineWeight; linePattern = other.linePattern; fillPattern = other.fillPattern;
-        }
+        public OverrideGraphicSettings(OverrideGraphicSettings other) => ModelFile.RestoreState(this, other);
 
         public bool Halftone => halftone;
         public Color ProjectionLineColor => lineColor ?? Color.InvalidColorValue;
@@ -240,7 +240,22 @@ namespace Autodesk.Revit.DB
         public ElementId ProjectionLinePatternId => linePattern;
         public ElementId SurfaceForegroundPatternId => fillPattern;
         public Color SurfaceForegroundPatternColor => fillColor ?? Color.InvalidColorValue;
+        public Color CutLineColor => cutLineColor ?? Color.InvalidColorValue;
+        public int CutLineWeight => cutLineWeight;
+        public ElementId CutLinePatternId => cutLinePattern;
+        public ElementId CutForegroundPatternId => cutFillPattern;
+        public Color CutForegroundPatternColor => cutFillColor ?? Color.InvalidColorValue;
+        public ElementId CutBackgroundPatternId => cutBackPattern;
+        public Color CutBackgroundPatternColor => cutBackColor ?? Color.InvalidColorValue;
+        public ElementId SurfaceBackgroundPatternId => backPattern;
+        public Color SurfaceBackgroundPatternColor => backColor ?? Color.InvalidColorValue;
+        public int Transparency => transparency;
+        public ViewDetailLevel DetailLevel => detailLevel;
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { linePattern = id; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { fillPattern = id; return this; }
+        public OverrideGraphicSettings SetCutLinePatternId(ElementId id) { cutLinePattern = id; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { cutFillPattern = id; return this; }
+        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { cutBackPattern = id; return this; }
+        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { backPattern = id; return this; }
     }
 }

@@ -21,7 +21,9 @@
 //   View and its ViewDrafting, View3D, ViewSheet, ViewSchedule: "viewType" (a ViewType name; "Section", "Legend",
 //     "FloorPlan" on a plain View), "scale", "template", "crop" (a box), "cropActive", "hidden" (category ids),
 //     "overrides" { "<element id>": { "halftone", "lineColor" {"red","green","blue"}, "lineWeight",
-//     "linePattern", "fillPattern", "fillColor" } }; View3D "sectionBox"; ViewSheet "number", "placeholder";
+//     "linePattern", "fillPattern", "fillColor", "cutLineColor", "cutLineWeight", "cutLinePattern", "cutFillPattern",
+//     "cutFillColor", "cutBackPattern", "cutBackColor", "backPattern", "backColor", "transparency", "detailLevel" } };
+//     View3D "sectionBox"; ViewSheet "number", "placeholder";
 //     ViewSchedule "fields" [ { "name", "heading", "hidden" } ], "rows" [ [ "cell", ... ] ], "revisionSchedule".
 //   ViewFamilyType "family" (a ViewFamily name). TextNote "text". Dimension "refs" (ids it measures).
 //   Family "placement" (a FamilyPlacementType name), "inPlace", "editable", "document" (the family's own
@@ -71,7 +73,7 @@ namespace Autodesk.Revit.DB
             return clone;
         }
 
-        internal static void RestoreState(Element into, Element from)
+        internal static void RestoreState(object into, object from)
         {
             foreach (FieldInfo f in Fields(into.GetType(), true))
             {

@@ -12,15 +12,17 @@ namespace Lintel.Plugin.Tests
 {
     public class DetailPublishTests
     {
-        // A drafting view (two notes, a detail component, a filled region drawn with an overridden
-        // pattern), a section measured against a wall, and a floor plan.
+        // A drafting view (two notes, a detail component overridden only in cut line, background and
+        // transparency, a filled region drawn with an overridden pattern), a section measured against a
+        // wall, and a floor plan.
         internal const string Office = """
         {
           "title": "Office", "activeView": 10,
           "elements": [
             { "class": "ViewFamilyType", "id": 1, "name": "Drafting View", "family": "Drafting" },
             { "class": "ViewDrafting", "id": 10, "name": "Wall Section A", "scale": 10,
-              "overrides": { "13": { "fillPattern": 20, "lineWeight": 5 } } },
+              "overrides": { "13": { "fillPattern": 20, "lineWeight": 5 },
+                             "17": { "cutLinePattern": 21, "backPattern": 22, "transparency": 40 } } },
             { "class": "TextNoteType", "id": 12, "name": "Arial 2.5mm" },
             { "class": "TextNote", "id": 11, "view": 10, "type": 12, "text": "FIRE STOP", "box": [0, 0, 4, 1] },
             { "class": "TextNote", "id": 14, "view": 10, "type": 12, "text": "SEALANT", "box": [0, 2, 4, 3] },
@@ -30,6 +32,8 @@ namespace Lintel.Plugin.Tests
             { "class": "FilledRegionType", "id": 18, "name": "Concrete" },
             { "class": "FilledRegion", "id": 13, "view": 10, "type": 18, "category": "OST_DetailComponents", "box": [0, 4, 8, 8] },
             { "class": "FillPatternElement", "id": 20, "name": "Diagonal Up" },
+            { "class": "LinePatternElement", "id": 21, "name": "Dash" },
+            { "class": "FillPatternElement", "id": 22, "name": "Crosshatch" },
             { "class": "View", "id": 30, "name": "Section 1", "viewType": "Section" },
             { "class": "Element", "id": 31, "name": "Wall", "category": "OST_Walls", "box": [0, 0, 0, 10, 1, 3] },
             { "class": "Dimension", "id": 32, "view": 30, "refs": [31], "box": [0, -1, 10, -0.5] },
@@ -52,7 +56,9 @@ namespace Lintel.Plugin.Tests
             Assert.Equal("Wall Section A", view.Name);
             var held = new FilteredElementCollector(container, view.Id).ToList();
             Assert.Equal(new[] { "FIRE STOP", "SEALANT" }, held.OfType<TextNote>().Select(n => n.Text).OrderBy(t => t));
-            Assert.Single(held.OfType<FamilyInstance>());
+            FamilyInstance component = held.OfType<FamilyInstance>().Single();
+            Assert.Equal("cutlinepattern:Dash;backfill:Crosshatch;transparency:40",
+                ElementOverrideTransfer.Describe(view.GetElementOverrides(component.Id), container));
             FilledRegion region = held.OfType<FilledRegion>().Single();
             Assert.Equal("weight:5;fill:Diagonal Up", ElementOverrideTransfer.Describe(view.GetElementOverrides(region.Id), container));
 

@@ -75,7 +75,7 @@ namespace Lintel.Plugin.Tests
             JsonElement row = result.GetProperty("rows").EnumerateArray().Single();
             Assert.Equal(("Wall Section A", true, 4, 0), (row.GetProperty("name").GetString(), row.GetProperty("succeeded").GetBoolean(),
                 row.GetProperty("elementsCopied").GetInt32(), row.GetProperty("elementsFailed").GetInt32()));
-            Assert.Equal("1 text style (Arial 2.5mm); 1 detail item type (Anchor Bolt : M12)", result.GetProperty("newStyles").GetString());
+            Assert.Equal("1 text style (Arial 2.5mm); 1 line pattern (Dash); 1 detail item type (Anchor Bolt : M12)", result.GetProperty("newStyles").GetString());
 
             Document doc = target.ActiveUIDocument.Document;
             ViewDrafting view = DetailTransferUtils.CollectDraftingViews(doc).Single();

@@ -543,6 +543,8 @@ namespace Lintel.Plugin.Bridge
                 {
                     TryDelete(u.ContentPath);
                     TryDelete(u.ThumbPath);
+                    if (u.TypeThumbPaths != null)
+                        foreach (string typeThumb in u.TypeThumbPaths.Values) TryDelete(typeThumb);
                 }
 
                 results.Add(new { name = u.Name, status, error, itemId = itemGuid, version, existing, statusReset });

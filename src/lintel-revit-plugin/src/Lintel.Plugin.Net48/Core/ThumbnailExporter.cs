@@ -90,6 +90,7 @@ namespace Lintel.Plugin.Core
                 // crop space: crop box when active, else the drawn outline
                 double cx0, cx1, cy0, cy1;
                 double z0 = -1.0, z1 = 1.0;     // depth used when no crop box is active
+                Transform frame = view.CropBox.Transform;   // crop coordinates are in the crop box's own frame
                 if (view.CropBoxActive)
                 {
                     BoundingBoxXYZ cb = view.CropBox;
@@ -117,6 +118,7 @@ namespace Lintel.Plugin.Core
                     DetailTransferUtils.SuppressWarnings(tr);
                     view.CropBox = new BoundingBoxXYZ
                     {
+                        Transform = frame,
                         Min = new XYZ(nx0 - pad, ny1 - pad, z0),
                         Max = new XYZ(nx1 + pad, ny0 + pad, z1)
                     };
@@ -549,7 +551,7 @@ namespace Lintel.Plugin.Core
                     {
                         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                         g.Clear(System.Drawing.Color.White);
-                        System.Drawing.StringFormat fmtClip = new System.Drawing.StringFormat
+                        using System.Drawing.StringFormat fmtClip = new System.Drawing.StringFormat
                         {
                             Trimming = System.Drawing.StringTrimming.EllipsisCharacter,
                             FormatFlags = System.Drawing.StringFormatFlags.NoWrap,

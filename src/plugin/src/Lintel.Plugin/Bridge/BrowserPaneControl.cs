@@ -111,6 +111,12 @@ namespace Lintel.Plugin.Bridge {
         }
 
         private void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e) {
+            // Only the library's own origin (or the load-failure page, shown as about:blank)
+            // speaks the bridge: a page the pane was navigated to elsewhere is ignored.
+            Uri source;
+            if (!Uri.TryCreate(e.Source, UriKind.Absolute, out source)) return;
+            if (source.AbsoluteUri != "about:blank" && Uri.Compare(source, new Uri(PaneUrl),
+                    UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0) return;
             string raw;
             try {
                 raw = e.TryGetWebMessageAsString();
