@@ -11,7 +11,7 @@ namespace Lintel.Plugin
 {
     public class App : IExternalApplication
     {
-        internal static readonly System.Guid PaneGuid = new System.Guid("b7f3a9c2-4d5e-4f60-8a1b-2c3d4e5f6a7b");
+        internal static readonly Guid PaneGuid = new Guid("b7f3a9c2-4d5e-4f60-8a1b-2c3d4e5f6a7b");
         internal static BrowserPaneControl PaneControl;
         internal static PluginConfig Config;
 
@@ -88,8 +88,8 @@ namespace Lintel.Plugin
                 bool dark = RevitCompat.CurrentTheme() == "dark";
                 for (int i = 0; i < _ribbonButtons.Length; i++)
                 {
-                    ((RibbonButton)_ribbonButtons[i]).LargeImage = RibbonIcons.Get(RibbonIconKinds[i], 32, dark);
-                    ((RibbonButton)_ribbonButtons[i]).Image = RibbonIcons.Get(RibbonIconKinds[i], 16, dark);
+                    _ribbonButtons[i].LargeImage = RibbonIcons.Get(RibbonIconKinds[i], 32, dark);
+                    _ribbonButtons[i].Image = RibbonIcons.Get(RibbonIconKinds[i], 16, dark);
                 }
             }
             catch (Exception) { }

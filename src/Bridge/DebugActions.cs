@@ -104,8 +104,7 @@ namespace Lintel.Plugin.Bridge {
                             view.CropBoxActive = false;
                             cropResult = "off";
                         } else if (crop == "geometry" && union != null) {
-                            BoundingBoxXYZ fitted = Pad(union, 0.08);
-                            view.CropBox = fitted;
+                            view.CropBox = Pad(union, 0.08);
                             view.CropBoxActive = true;
                             cropResult = "geometry";
                         }

@@ -1,16 +1,9 @@
 using System;
 using System.IO;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Lintel.Plugin.Api;
 using Lintel.Plugin.Core;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Lintel.Plugin.Core;
 
 namespace Lintel.Plugin.Bridge

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using Autodesk.Revit.UI;
 using Lintel.Plugin.Api;
 using Lintel.Plugin.Core;
@@ -196,7 +195,7 @@ namespace Lintel.Plugin.Bridge
                             failedSummary = s.FailedSummary,
                             viewRefsSkipped = s.ModelViewsSkipped,
                         });
-                    rows.AddRange(s.Details.Select(d => (object)DetailExportRow(d)));
+                    rows.AddRange(s.Details.Select(DetailExportRow));
                 }
 
                 return new { rows, queued = uploadable.Count };

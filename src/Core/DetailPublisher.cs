@@ -74,7 +74,7 @@ namespace Lintel.Plugin.Core
         {
             UIDocument uidoc = app.ActiveUIDocument;
             Document doc = uidoc.Document;
-            Autodesk.Revit.ApplicationServices.Application revitApp = app.Application;
+            Application revitApp = app.Application;
             var results = new List<StagedDetail>();
 
             var ids = viewIds.ToList();
@@ -143,7 +143,7 @@ namespace Lintel.Plugin.Core
         }
 
         internal static void ExportOne(
-            Autodesk.Revit.ApplicationServices.Application revitApp,
+            Application revitApp,
             Document doc, ViewDrafting view, StagedDetail result)
         {
             string guid = "lt-" + Guid.NewGuid().ToString("N").Substring(0, 12);

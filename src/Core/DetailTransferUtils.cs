@@ -110,11 +110,9 @@ namespace Lintel.Plugin.Core
             result.SystemElementsSkipped += systemElems;
             if (ids.Count == 0) return;
 
-            int attempted = ids.Count;
-            int baseline;
             var targetBeforeIds = new HashSet<ElementId>(
                 CollectViewContents(targetView, out viewRefs, out systemElems));
-            baseline = targetBeforeIds.Count;
+            int baseline = targetBeforeIds.Count;
 
             var failures = new HashSet<string>();
 

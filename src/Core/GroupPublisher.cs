@@ -31,7 +31,7 @@ namespace Lintel.Plugin.Core
             var detailGroupCategory = new ElementId(BuiltInCategory.OST_IOSDetailGroups);
             var selectedTypeIds = new HashSet<ElementId>(uidoc.Selection.GetElementIds()
                 .Select(doc.GetElement)
-                .Select(e => e is Group g ? (ElementId)g.GroupType.Id : (e as GroupType)?.Id)
+                .Select(e => e is Group g ? g.GroupType.Id : (e as GroupType)?.Id)
                 .Where(id => id != null));
 
             var groups = new FilteredElementCollector(doc).OfClass(typeof(GroupType))

@@ -68,7 +68,7 @@ namespace Lintel.Plugin.Core
             if (measure != null && measure.Side > 0 && measure.Side < SupersampleTarget)
             {
                 long wanted = (long)RenderPixels * SupersampleTarget / measure.Side;
-                int pixels = (int)Math.Min(wanted, (long)MaxRenderPixels);
+                int pixels = (int)Math.Min(wanted, MaxRenderPixels);
                 if (pixels > RenderPixels)
                 {
                     File.Delete(path);
@@ -133,7 +133,7 @@ namespace Lintel.Plugin.Core
         /// <summary>Content footprint and pixel size of a rendered PNG.</summary>
         private class InkMeasure
         {
-            public System.Drawing.Rectangle Ink;
+            public Rectangle Ink;
             public int Width;
             public int Height;
             public int Side { get { return Math.Max(Ink.Width, Ink.Height); } }
@@ -488,7 +488,7 @@ namespace Lintel.Plugin.Core
 
         private static string SafeCellText(ViewSchedule schedule, int row, int col)
         {
-            try { return CleanCell(((TableView)schedule).GetCellText(SectionType.Body, row, col)); }
+            try { return CleanCell(schedule.GetCellText(SectionType.Body, row, col)); }
             catch (Exception) { return ""; }
         }
 
@@ -623,7 +623,7 @@ namespace Lintel.Plugin.Core
                             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
                             int dx = (side - innerW) / 2;
                             int dy = (side - innerH) / 2;
-                            Rectangle dest = new System.Drawing.Rectangle(dx, dy, innerW, innerH);
+                            Rectangle dest = new Rectangle(dx, dy, innerW, innerH);
                             g.DrawImage(bmp, dest, content, System.Drawing.GraphicsUnit.Pixel);
                         }
                         sq.Save(path, System.Drawing.Imaging.ImageFormat.Png);
