@@ -53,13 +53,13 @@ namespace Lintel.Plugin.Bridge {
                     throw new InvalidOperationException("Not a family document: " + path);
 
                 if (GetBool(payload, "production") == true) {
-                    string dir = FamilyPublisher.RenderThumbnailForDocument(famDoc, "dbg-" + label);
+                    string thumbPath = FamilyPublisher.RenderThumbnailForDocument(famDoc, "dbg-" + label);
                     string dims = null;
-                    if (dir != null) {
-                        using (Image img = Image.FromFile(dir))
+                    if (thumbPath != null) {
+                        using (Image img = Image.FromFile(thumbPath))
                             dims = img.Width + "x" + img.Height;
                     }
-                    return new { thumbnail = dir, dimensions = dims, source = "production" };
+                    return new { thumbnail = thumbPath, dimensions = dims, source = "production" };
                 }
 
                 List<View> views = new FilteredElementCollector(famDoc)

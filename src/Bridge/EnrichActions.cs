@@ -27,8 +27,8 @@ namespace Lintel.Plugin.Bridge {
                 // location.origin) keeps Production and Dev from ever mixing;
                 // falls back to the pane's configured default so any pane load
                 // without the field still works exactly as before.
-                string apiBaseUrl = payload.TryGetProperty("apiBaseUrl", out JsonElement ebu)
-                    ? ebu.GetString() : null;
+                string apiBaseUrl = payload.TryGetProperty("apiBaseUrl", out JsonElement urlEl)
+                    ? urlEl.GetString() : null;
                 if (string.IsNullOrWhiteSpace(apiBaseUrl)) apiBaseUrl = App.Config.ApiBaseUrl;
                 if (Interlocked.CompareExchange(ref _running, 1, 0) == 1) return new { alreadyRunning = true };
                 ApiClient client = new ApiClient(apiBaseUrl, token);

@@ -122,16 +122,16 @@ namespace Lintel.Plugin.Core
                     catch (Exception) { }
                     string rotation = "";
                     try { rotation = vp.Rotation.ToString(); } catch (Exception) { }
-                    string titleOverride = "";
+                    string detailNumber = "";
                     try
                     {
-                        titleOverride = vp.get_Parameter(
+                        detailNumber = vp.get_Parameter(
                             BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.AsString() ?? "";
                     }
                     catch (Exception) { }
                     lines.Add("viewport:" + doc.GetElement(vp.ViewId)?.Name + "|"
                         + Round(c.X) + "," + Round(c.Y) + "|" + type + "|" + label + "|"
-                        + rotation + "|" + titleOverride);
+                        + rotation + "|" + detailNumber);
                 }
                 foreach (View view in draftingViews)
                     lines.Add("view:" + view.Name + "|" + ForView(view));

@@ -146,8 +146,8 @@ namespace Lintel.Plugin.Core
             Application revitApp,
             Document doc, ViewDrafting view, StagedDetail result)
         {
-            string guid = "lt-" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            result.ContainerPath = Path.Combine(StagingDir, guid + ".rvt");
+            string baseName = "lt-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            result.ContainerPath = Path.Combine(StagingDir, baseName + ".rvt");
 
             // Container: a temp project holding just this view and its support.
             // Its display units match the source's.
@@ -174,7 +174,7 @@ namespace Lintel.Plugin.Core
             }
 
             // PNG thumbnail of the original view.
-            result.ThumbPath = ThumbnailExporter.ExportViewPng(doc, view, StagingDir, guid, false);
+            result.ThumbPath = ThumbnailExporter.ExportViewPng(doc, view, StagingDir, baseName, false);
 
             // Search text, fingerprint, and the container's hash and size for the manifest.
             result.ExtractedText = DetailTransferUtils.ExtractSearchableText(doc, view);
