@@ -14,9 +14,9 @@ using Microsoft.Web.WebView2.Wpf;
 namespace Lintel.Plugin.Bridge {
     /// <summary>
     /// The Calrerix dockable pane — a WebView2 loading the hosted library UI
-    /// (BaseUrl + "/pane"). Window shopping works with zero sign-in; Install lands
+    /// (WebBaseUrl + "/pane"). Window shopping works with zero sign-in; Install lands
     /// rfa on disk and POSTs the path back through this same BridgeHandler, where
-    /// the signed-in C# side places it via FamilyPublisher.
+    /// the signed-in C# side places it via ImportActions.
     /// </summary>
     public class BrowserPaneControl : Grid, IDockablePaneProvider {
         private readonly WebView2 _webView;
@@ -24,7 +24,7 @@ namespace Lintel.Plugin.Bridge {
         private readonly ExternalEvent _externalEvent;
         private readonly PluginConfig _config;
         private bool _initStarted;
-        // Float mode (Library.md §4 escape hatch): the WebView2 temporarily lives
+        // Float mode: the WebView2 temporarily lives
         // in a plain top-level window so the library can keep a permanent seat
         // during a discipline meeting while elements get selected in the model.
         // Non-modal windows stay interactive while Revit runs — no extra ExternalEvent.

@@ -11,8 +11,8 @@ using Lintel.Plugin.Core;
 namespace Lintel.Plugin.Bridge {
     /// <summary>
     /// Dev-only diagnostics reachable from the web console
-    /// (bridge.call('debugRenderFamily', {...})). Registered only in DEBUG builds —
-    /// see BridgeHandler.RegisterDefaultActions.
+    /// (bridge.call('debugRenderFamily', {...})). Registered by
+    /// App.OnStartup.
     /// </summary>
     internal static class DebugActions {
         internal static string DumpDir {

@@ -21,7 +21,7 @@ namespace Lintel.Plugin.Bridge {
         internal static void Register(BridgeHandler handler) {
             handler.Register("enrichThumbnails", (app, payload) => {
                 string token = payload.GetProperty("token").GetString();
-                // API.md §5.3 one-pane-one-environment: bridge commands can be
+                // One pane, one environment: bridge commands can be
                 // answered by multiple open panes on different environments — an
                 // optional per-run apiBaseUrl (from the calling page's own
                 // location.origin) keeps Production and Dev from ever mixing;
@@ -55,7 +55,7 @@ namespace Lintel.Plugin.Bridge {
                     try {
                         DownloadInfo info = await client.GetDownloadAsync(candidate.VersionId)
                             .ConfigureAwait(false);
-                        if (info.Kind != "family") continue; // MVP renders families only
+                        if (info.Kind != "family") continue; // only families are rendered
                         string baseName = "lt-enrich-"
                             + Guid.NewGuid().ToString("N").Substring(0, 12);
                         rfaPath = Path.Combine(DetailPublisher.StagingDir, baseName + ".rfa");

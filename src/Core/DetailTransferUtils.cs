@@ -8,8 +8,8 @@ namespace Lintel.Plugin.Core
 {
     /// <summary>
     /// Shared machinery for moving Revit views between documents - used by both
-    /// "Project Library: Add View" (live model -> library) and
-    /// "Project Library: Get View" (library file -> recipient's live model).
+    /// the publishers (live model -> library) and
+    /// the import (library file -> recipient's live model).
     /// </summary>
     internal static class DetailTransferUtils
     {
